@@ -31,7 +31,7 @@ namespace PuBillTester
             string LocFile = Assembly.GetExecutingAssembly().Location;
             string LocPath = Path.GetDirectoryName(LocFile);
             string BasePath = Path.GetDirectoryName(LocPath);
-            string InPath = BasePath+"\\PU-IN";
+            string InPath = Path.Combine(BasePath, "PU-IN");
 
             if (!Directory.Exists(InPath))
             {
@@ -126,13 +126,13 @@ namespace PuBillTester
             while (true)
             {
                 strFileNumber = string.Format("{0,7}", iTransFileId.ToString("D7"));
-                string PathName = LocPath + "\\" + strPath + strFileNumber + ".tst";
+                string PathName = Path.Combine(LocPath, strPath + strFileNumber + ".tst");
                 iTransId++;
                 iTransFileId++;
                 strD100 = string.Format("D100{0,20}{1,20}{2,20}", iTransId, strService, strLogInfo);
                 strFileNumber = string.Format("{0,7}", iTransFileId.ToString("D7"));
-                strFileNameOut = BasePath + "\\PU-IN" + "\\" + strPath + strFileNumber + ".in";
-                strFileName = LocPath + "\\" + strPath + strFileNumber + ".tst";
+                strFileNameOut = Path.Combine(InPath, strPath + strFileNumber + ".in");
+                strFileName = Path.Combine(LocPath, strPath + strFileNumber + ".tst");
                 using (StreamWriter w = File.AppendText(strFileName))
                 {
                     w.WriteLine("{0}", strD100);
