@@ -114,7 +114,7 @@ namespace PuBillTester
             strPath = FileName.Substring(0, FileName.Length-7);
             int iDelay=1;
             Console.WriteLine("Upišite vrijeme ponavljanja računa u sekundama.");
-            iDelay = int.Parse(Console.ReadLine());
+            int.TryParse(Console.ReadLine(), out iDelay);
 
             if (iDelay < 1 || iDelay > 3600)
             {

@@ -65,6 +65,18 @@ namespace PuBillTester.Tests
             Assert.Empty(Directory.GetFiles(strInPath, "*.in"));
             Assert.Contains("Error datum mora biti manji od 01.01.2013 ???", strOutput);
             Assert.Contains("Test finished..", strOutput);
+
+            // Prazan unos vremena: program uzima zadanu vrijednost i piše idući račun.
+            string strBinDefault = NewBin();
+            File.WriteAllText(Path.Combine(strBinDefault, "racun0000001.tst"), Bill(41, "S001 stavka jedan"));
+            Process pDefault = Start("dotnet", Path.Combine(strBinDefault, "PuBillTester.dll"));
+            pDefault.StandardInput.Write("\n");
+            pDefault.StandardInput.Flush();
+            string strLine;
+            while ((strLine = pDefault.StandardOutput.ReadLine()) != null && !strLine.StartsWith("Error datum")) { }
+            pDefault.Kill();
+            Assert.NotNull(strLine);
+            Assert.Equal(Bill(42, "S001 stavka jedan"), File.ReadAllText(Path.Combine(strBinDefault, "racun0000002.tst")));
         }
 
         [Fact]
