@@ -16,7 +16,7 @@ namespace PuBillTester
             int i;
             int iTransId = 0;
 
-            string strVersion = "";
+            string strTransId = "";
             string strService = "";
             string strLogInfo = "";
             string strD100 = "";
@@ -71,10 +71,10 @@ namespace PuBillTester
                     sNewData = sNewLineIn.Substring(0, 4);
                     if (sNewData == "D100")
                     {
-                        strVersion = sNewLineIn.Substring(4, 20).Trim();
+                        strTransId = sNewLineIn.Substring(4, 20).Trim();
                         strService = sNewLineIn.Substring(24, 20).Trim();
                         strLogInfo = sNewLineIn.Substring(44, 20).Trim();
-                        iTransId = Convert.ToInt32(strVersion);
+                        iTransId = Convert.ToInt32(strTransId);
                     }
                     else
                     {
